@@ -128,7 +128,7 @@ namespace ValtaFen
         /// <summary>
         /// Shortcut name for old APPBAR shortcut
         /// </summary>
-        private const string APPBAR_SHORTCUT_OLD_NAME = "ZalsaTia - AppBar";
+        public const string APPBAR_SHORTCUT_OLD_NAME = "ZalsaTia - AppBar";
 
         private const string USER_CONFIG_SETTINGS_PATH = "//configuration/appSettings";
 
@@ -332,6 +332,7 @@ namespace ValtaFen
             }
 
             SaveKeyValue("withoutSHAppBar", Convert.ToString(withoutSHAppBar).ToLower());
+            SaveKeyValue("useIExplorer", Convert.ToString(useIExplorer).ToLower());
 
             // save
             xmlDoc.Save(CLIENT_CONFIG_FILENAME);

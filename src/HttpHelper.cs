@@ -71,7 +71,7 @@ namespace ValtaFen {
 			public string ResponseText { get; set; }
 
 			public Dictionary<string, string> ResponseForm { get; set; }
-			public Dictionary<string, object> ResponseJson { get; set; }
+			public Dictionary<string, dynamic> ResponseJson { get; set; }
 		}
 
 		public static HttpHelper.CurlResponse Curl(CurlOpts opts) {

@@ -205,7 +205,7 @@ namespace ValtaFen
                 AppConfig.Load();
                 ckWithoutSHAppBar.IsChecked = AppConfig.withoutSHAppBar;
                 ckUseIExplorer.IsChecked = AppConfig.useIExplorer;
-                ckStartOnStartup.IsChecked = AppUpdater.AppShortcutExists(Environment.GetFolderPath(Environment.SpecialFolder.CommonStartup));
+                ckStartOnStartup.IsChecked = AppConfig.AppShortcutExists(Environment.GetFolderPath(Environment.SpecialFolder.CommonStartup));
                 tcSetup.SelectedItem = tiSettings;
             }
             else
