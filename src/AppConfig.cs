@@ -177,7 +177,7 @@ namespace ValtaFen
 
         public static string GuidDecode(string encodedGuid)
         {
-            if (encodedGuid[8] == '-')
+            if (encodedGuid.Length > 8 && encodedGuid[8] == '-')
             {
                 return encodedGuid;
             }

@@ -87,28 +87,30 @@ namespace ValtaFen {
 			rsp.LastModified = default(DateTime);
 			rsp.ResponseText = "undefined";
 
-			if (httpClientMap.ContainsKey(opts.BaseAddress)) {
-				cli = httpClientMap[opts.BaseAddress];
-			} else {
-				if (HttpWebProxy != null) {
-					WebProxy proxyObject = new WebProxy(HttpWebProxy);
-					proxyObject.UseDefaultCredentials = true;
-					var hch = new System.Net.Http.HttpClientHandler() {
-						Proxy = proxyObject,
-						UseProxy = true,
-					};
-					cli = new HttpClient(hch);
+			lock (httpClientMap) {
+				if (httpClientMap.ContainsKey(opts.BaseAddress)) {
+					cli = httpClientMap[opts.BaseAddress];
 				} else {
-					cli = new HttpClient();
+					if (HttpWebProxy != null) {
+						WebProxy proxyObject = new WebProxy(HttpWebProxy);
+						proxyObject.UseDefaultCredentials = true;
+						var hch = new System.Net.Http.HttpClientHandler() {
+							Proxy = proxyObject,
+							UseProxy = true,
+						};
+						cli = new HttpClient(hch);
+					} else {
+						cli = new HttpClient();
+					}
+					cli.BaseAddress = new Uri(opts.BaseAddress);
+					if (HttpClientTimeoutSecs > 0) {
+						cli.Timeout = TimeSpan.FromSeconds(HttpClientTimeoutSecs);
+					}
+					httpClientMap[opts.BaseAddress] = cli;
+					cli.DefaultRequestHeaders.Clear();
+					cli.DefaultRequestHeaders.ExpectContinue = false;
+					cli.DefaultRequestHeaders.ConnectionClose = false;
 				}
-				cli.BaseAddress = new Uri(opts.BaseAddress);
-				if (HttpClientTimeoutSecs > 0) {
-					cli.Timeout = TimeSpan.FromSeconds(HttpClientTimeoutSecs);
-				}
-				httpClientMap[opts.BaseAddress] = cli;
-				cli.DefaultRequestHeaders.Clear();
-				cli.DefaultRequestHeaders.ExpectContinue = false;
-				cli.DefaultRequestHeaders.ConnectionClose = false;
 			}
 			lock (cli) {
 
@@ -175,6 +177,7 @@ namespace ValtaFen {
 					rsp.Error = true;
 					rsp.StatusCode = 901;
 					rsp.ResponseText = HttpHelper.FullExMessage(ex);
+					return rsp;
 				}
 				if (req.Content != null) {
 					if (opts.ContentType != null) {
@@ -222,7 +225,7 @@ namespace ValtaFen {
 							rsp.LastModified = lastModifiedLocal.ToLocalTime().DateTime;
 						}
 					}
-					if (opts.ResponseFilePath != null) {
+					if (opts.ResponseFilePath != null && remoteRsp.IsSuccessStatusCode) {
 						rsp.ResponseText = opts.ResponseFilePath;
 						using (Stream stream = remoteRsp.Content.ReadAsStreamAsync().Result) {
 							using (FileStream outputFile = new FileStream(opts.ResponseFilePath, FileMode.Create)) {

@@ -145,7 +145,7 @@ namespace ValtaFen
                 Logger.Log('i', "Legacy sidebar folder - " + settingsDriFolder);
                 try
                 {
-                    Match match = Regex.Match(System.IO.File.ReadAllText(System.IO.Path.Combine(settingsDriFolder, "Settings.dri")), "<OptionName>USERGUID</OptionName>.*?<OptionValue>(.*)</OptionValue>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+                    Match match = Regex.Match(System.IO.File.ReadAllText(System.IO.Path.Combine(settingsDriFolder, "Settings.dri")), "<OptionName>USERGUID</OptionName>.*?<OptionValue>(.*?)</OptionValue>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
                     
                     if (match.Success)
                     {
@@ -480,8 +480,8 @@ namespace ValtaFen
             DirectoryInfo directoryInfo = new DirectoryInfo(folder);
             DirectorySecurity accessControl = directoryInfo.GetAccessControl();
             SecurityIdentifier identity = new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null);
-            FileSystemAccessRule rule = new FileSystemAccessRule(identity, FileSystemRights.FullControl, InheritanceFlags.None, PropagationFlags.NoPropagateInherit, AccessControlType.Allow);
-            FileSystemAccessRule rule2 = new FileSystemAccessRule(identity, FileSystemRights.FullControl, InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.InheritOnly, AccessControlType.Allow);
+            FileSystemAccessRule rule = new FileSystemAccessRule(identity, FileSystemRights.ReadAndExecute, InheritanceFlags.None, PropagationFlags.NoPropagateInherit, AccessControlType.Allow);
+            FileSystemAccessRule rule2 = new FileSystemAccessRule(identity, FileSystemRights.ReadAndExecute, InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.InheritOnly, AccessControlType.Allow);
             accessControl.AddAccessRule(rule);
             accessControl.AddAccessRule(rule2);
             try

@@ -115,5 +115,28 @@ namespace CyneVel.Tests
             Assert.Contains("/downloads/ValtaFen/harbour-au/MANIFEST.txt", ex.Message);
             Assert.Contains("404", ex.Message);
         }
+
+        [Fact]
+        public void CurlSendsNothingWithoutItsBodyFileAndKeepsResponseFileOnServerError()
+        {
+            var sent = HttpHelper.Curl(new HttpHelper.CurlOpts
+            {
+                BaseAddress = AppConfig.oauth2BaseAddress,
+                Url = "xkey",
+                Method = "post",
+                BodyFilePath = Path.Combine(install, "none.bin"),
+            });
+            Assert.Equal(901, sent.StatusCode);
+
+            File.WriteAllText("ValtaFen.exe", "installed");
+            var download = HttpHelper.Curl(new HttpHelper.CurlOpts
+            {
+                BaseAddress = AppConfig.appbarHostBaseAddress,
+                Url = "downloads/ValtaFen/harbour-au/none.exe",
+                ResponseFilePath = "ValtaFen.exe",
+            });
+            Assert.Equal(404, download.StatusCode);
+            Assert.Equal("installed", File.ReadAllText("ValtaFen.exe"));
+        }
     }
 }

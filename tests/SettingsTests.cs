@@ -29,15 +29,17 @@ namespace CyneVel.Tests
         }
 
         [Fact]
-        public void LoadAddsTrailingSlashAndDefaultsEmptyOauth2Address()
+        public void LoadAddsTrailingSlashDefaultsEmptyOauth2AddressAndKeepsShortSsoKey()
         {
             File.WriteAllText(AppConfig.CLIENT_CONFIG_FILENAME, "<configuration><appSettings>"
                 + "<add key=\"appbarHostBaseAddress\" value=\"http://localhost:8088\" />"
                 + "<add key=\"oauth2BaseAddress\" value=\"\" />"
+                + "<add key=\"ssoKey\" value=\"ABC\" />"
                 + "</appSettings></configuration>");
             AppConfig.Load();
             Assert.Equal("http://localhost:8088/", AppConfig.appbarHostBaseAddress);
             Assert.Equal("http://localhost:8088/api/oauth2/", AppConfig.oauth2BaseAddress);
+            Assert.Equal("ABC", AppConfig.ssoKey);
         }
 
         [Fact]
