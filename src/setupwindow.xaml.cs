@@ -113,10 +113,10 @@ namespace ValtaFen
 
                 if (System.IO.File.Exists(settingDriPath))
                 {
-                    DateTime tmpWriteTime = System.IO.File.GetLastWriteTime(settingDriPath);
-                    if (tmpWriteTime > settingsDriLastWriteTime)
+                    DateTime writeTime = System.IO.File.GetLastWriteTime(settingDriPath);
+                    if (writeTime > settingsDriLastWriteTime)
                     {
-                        settingsDriLastWriteTime = tmpWriteTime;
+                        settingsDriLastWriteTime = writeTime;
                         settingsDriFolder = folder;
                     }
                 }
@@ -130,10 +130,10 @@ namespace ValtaFen
                 }
             }
 
-            string ApplicationDataFolder = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            if (!string.IsNullOrEmpty(ApplicationDataFolder))
+            string localAppDataFolder = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            if (!string.IsNullOrEmpty(localAppDataFolder))
             {
-                string legacyAppBarFolder = System.IO.Path.Combine(ApplicationDataFolder, "Apps", "2.0");
+                string legacyAppBarFolder = System.IO.Path.Combine(localAppDataFolder, "Apps", "2.0");
                 if (System.IO.Directory.Exists(legacyAppBarFolder))
                 {
                     ScanDirectoriesForSettingsDri(legacyAppBarFolder);
@@ -149,11 +149,11 @@ namespace ValtaFen
                     
                     if (match.Success)
                     {
-                        string text = match.Groups[1].Value.Trim().ToUpper();
-                        if (text.Length > 8)
+                        string legacyKey = match.Groups[1].Value.Trim().ToUpper();
+                        if (legacyKey.Length > 8)
                         {
-                            MessageBox.Show("Upgrading Using Legacy sidebar Settings/Key - " + text.Substring(0, 8), "Application Bar");
-                            return text;
+                            MessageBox.Show("Upgrading Using Legacy sidebar Settings/Key - " + legacyKey.Substring(0, 8), "Application Bar");
+                            return legacyKey;
                         }
                     }
                 }
@@ -178,22 +178,22 @@ namespace ValtaFen
             Title += " - AU";
             if (!File.Exists(Path.Combine(tbFolder.Text, "ValtaFen.exe")))
             {
-                string text2 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
-                tbFolder.Text = Path.Combine(text2, AppConfig.PROGRA_FOLDER_NAME.ToUpper(), "ValtaFen");
-                string text3 = Path.Combine(text2, ("ZalsaTia").ToUpper(), "ValtaFen");
-                if (System.IO.File.Exists(Path.Combine(text3, "ValtaFen.exe")))
+                string programFilesFolder = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
+                tbFolder.Text = Path.Combine(programFilesFolder, AppConfig.PROGRA_FOLDER_NAME.ToUpper(), "ValtaFen");
+                string candidateFolder = Path.Combine(programFilesFolder, AppConfig.PROGRA_FOLDER_NAME_ZALSATIA.ToUpper(), "ValtaFen");
+                if (System.IO.File.Exists(Path.Combine(candidateFolder, "ValtaFen.exe")))
                 {
-                    tbFolder.Text = text3;
+                    tbFolder.Text = candidateFolder;
                 }
-                text3 = Path.Combine("C:\\" + ("ZalsaTia").ToUpper(), "ValtaFen");
-                if (System.IO.File.Exists(Path.Combine(text3, "ValtaFen.exe")))
+                candidateFolder = Path.Combine("C:\\" + AppConfig.PROGRA_FOLDER_NAME_ZALSATIA.ToUpper(), "ValtaFen");
+                if (System.IO.File.Exists(Path.Combine(candidateFolder, "ValtaFen.exe")))
                 {
-                    tbFolder.Text = text3;
+                    tbFolder.Text = candidateFolder;
                 }
-                text3 = Path.Combine("C:\\" + AppConfig.PROGRA_FOLDER_NAME.ToUpper(), "ValtaFen");
-                if (System.IO.File.Exists(Path.Combine(text3, "ValtaFen.exe")))
+                candidateFolder = Path.Combine("C:\\" + AppConfig.PROGRA_FOLDER_NAME.ToUpper(), "ValtaFen");
+                if (System.IO.File.Exists(Path.Combine(candidateFolder, "ValtaFen.exe")))
                 {
-                    tbFolder.Text = text3;
+                    tbFolder.Text = candidateFolder;
                 }
             }
             tbSsoKeyNNNN.Text = "";
@@ -259,17 +259,17 @@ namespace ValtaFen
             }
             laPassKeyError.Content = "Checking Key ...";
             Render();
-            string original = tbPassKey.Text;
-            int num = (original[0] & 0x3F) + ((original[1] & 0x3F) << 6) + ((original[2] & 0x3F) << 12) + ((original[3] & 0x3F) << 18);
-            num ^= 0x5200;
+            string passKey = tbPassKey.Text;
+            int challenge = (passKey[0] & 0x3F) + ((passKey[1] & 0x3F) << 6) + ((passKey[2] & 0x3F) << 12) + ((passKey[3] & 0x3F) << 18);
+            challenge ^= 0x5200;
             Logger.Log('i', "xkey  " + AppConfig.oauth2BaseAddress);
 
-            Dictionary<string, string> myKeyValuePairs = new Dictionary<string, string>{
-                { "pass_key", original },
-                { "pass_challenge", Convert.ToString(num) }
+            Dictionary<string, string> passKeyForm = new Dictionary<string, string>{
+                { "pass_key", passKey },
+                { "pass_challenge", Convert.ToString(challenge) }
             };
-            num ^= 4456448 ;
-            myKeyValuePairs["pass_challenge"] = Convert.ToString(num ^ 0x49);
+            challenge ^= 4456448 ;
+            passKeyForm["pass_challenge"] = Convert.ToString(challenge ^ 0x49);
 
             Cursor = Cursors.Wait;
             HttpHelper.CurlResponse curlResponse = HttpHelper.Curl(new HttpHelper.CurlOpts
@@ -277,7 +277,7 @@ namespace ValtaFen
                 BaseAddress = AppConfig.oauth2BaseAddress,
                 Url = "xkey",
                 Method = "post",
-                BodyForm = myKeyValuePairs
+                BodyForm = passKeyForm
             });
             Cursor = cursor;
             if (curlResponse.Error)
@@ -395,9 +395,9 @@ namespace ValtaFen
         {
             int OnEnumTopWindow(IntPtr hWin, IntPtr lParam)
             {
-                StringBuilder stringBuilder = new StringBuilder(255);
-                Interop.GetClassName(hWin, stringBuilder, stringBuilder.Capacity);
-                if (stringBuilder.Length > "WindowsForms10.Window".Length && stringBuilder.ToString().StartsWith("WindowsForms10.Window"))
+                StringBuilder className = new StringBuilder(255);
+                Interop.GetClassName(hWin, className, className.Capacity);
+                if (className.Length > "WindowsForms10.Window".Length && className.ToString().StartsWith("WindowsForms10.Window"))
                 {
                     int lpdwProcessId = 0;
                     Interop.GetWindowThreadProcessId(hWin, out lpdwProcessId);
@@ -405,8 +405,8 @@ namespace ValtaFen
                     {
                         try
                         {
-                            Process processById = Process.GetProcessById(lpdwProcessId);
-                            if (processById != null && processById.ProcessName.Equals("SIDEBAR"))
+                            Process process = Process.GetProcessById(lpdwProcessId);
+                            if (process != null && process.ProcessName.Equals("SIDEBAR"))
                             {
                                 // 16 = #define WM_CLOSE                0x0010
                                 Interop.SendMessage(hWin, 16, IntPtr.Zero, null);
@@ -430,29 +430,29 @@ namespace ValtaFen
                 return;
             }
             Logger.Log('i', "Check Legacy " + folder);
-            string text = Path.Combine(folder, "Sidebar.lnk");
-            if (File.Exists(text))
+            string shortcutPath = Path.Combine(folder, "Sidebar.lnk");
+            if (File.Exists(shortcutPath))
             {
-                Logger.Log('i', "File.Delete " + text);
-                File.Delete(text);
-                int num = folder.IndexOf("\\Users\\");
-                if (num > 0)
+                Logger.Log('i', "File.Delete " + shortcutPath);
+                File.Delete(shortcutPath);
+                int usersIndex = folder.IndexOf("\\Users\\");
+                if (usersIndex > 0)
                 {
-                    string text2 = folder.Substring(0, num + 6);
-                    string text3 = folder.Substring(num + 7);
-                    int num2 = text3.IndexOf("\\");
-                    if (num2 >= 0)
+                    string usersFolder = folder.Substring(0, usersIndex + 6);
+                    string profileSubfolder = folder.Substring(usersIndex + 7);
+                    int slashIndex = profileSubfolder.IndexOf("\\");
+                    if (slashIndex >= 0)
                     {
-                        text3 = text3.Substring(num2 + 1);
+                        profileSubfolder = profileSubfolder.Substring(slashIndex + 1);
                     }
-                    string[] directories = System.IO.Directory.GetDirectories(text2);
-                    foreach (string text4 in directories)
+                    string[] profileFolders = System.IO.Directory.GetDirectories(usersFolder);
+                    foreach (string profileFolder in profileFolders)
                     {
-                        text = Path.Combine(text4, text3, "Sidebar.lnk");
-                        if (File.Exists(text))
+                        shortcutPath = Path.Combine(profileFolder, profileSubfolder, "Sidebar.lnk");
+                        if (File.Exists(shortcutPath))
                         {
-                            Logger.Log('i', "File.Delete (other lnk) " + text);
-                            File.Delete(text);
+                            Logger.Log('i', "File.Delete (other lnk) " + shortcutPath);
+                            File.Delete(shortcutPath);
                         }
                     }
                 }
@@ -475,15 +475,15 @@ namespace ValtaFen
             LegacySidebarClose();
         }
 
-        private void SetFullControlFolder(string folder)
+        private void SetReadAndExecuteFolder(string folder)
         {
             DirectoryInfo directoryInfo = new DirectoryInfo(folder);
             DirectorySecurity accessControl = directoryInfo.GetAccessControl();
             SecurityIdentifier identity = new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null);
-            FileSystemAccessRule rule = new FileSystemAccessRule(identity, FileSystemRights.ReadAndExecute, InheritanceFlags.None, PropagationFlags.NoPropagateInherit, AccessControlType.Allow);
-            FileSystemAccessRule rule2 = new FileSystemAccessRule(identity, FileSystemRights.ReadAndExecute, InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.InheritOnly, AccessControlType.Allow);
-            accessControl.AddAccessRule(rule);
-            accessControl.AddAccessRule(rule2);
+            FileSystemAccessRule folderRule = new FileSystemAccessRule(identity, FileSystemRights.ReadAndExecute, InheritanceFlags.None, PropagationFlags.NoPropagateInherit, AccessControlType.Allow);
+            FileSystemAccessRule inheritedRule = new FileSystemAccessRule(identity, FileSystemRights.ReadAndExecute, InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.InheritOnly, AccessControlType.Allow);
+            accessControl.AddAccessRule(folderRule);
+            accessControl.AddAccessRule(inheritedRule);
             try
             {
                 directoryInfo.SetAccessControl(accessControl);
@@ -501,7 +501,7 @@ namespace ValtaFen
             tcSetup.SelectedItem = tiUpdating;
             Render();
             System.IO.Directory.CreateDirectory(tbFolder.Text);
-            SetFullControlFolder(tbFolder.Text);
+            SetReadAndExecuteFolder(tbFolder.Text);
             System.IO.Directory.SetCurrentDirectory(tbFolder.Text);
             AppConfig.withoutSHAppBar = ckWithoutSHAppBar.IsChecked == true;
             AppConfig.useIExplorer = ckUseIExplorer.IsChecked == true;
@@ -510,24 +510,24 @@ namespace ValtaFen
             try
             {
                 Cursor = cursor;
-                AppUpdater su = new AppUpdater();
-                int suRet = su.Update(true);
+                AppUpdater updater = new AppUpdater();
+                int downloadedCount = updater.Update(true);
                 Render();
                 Thread.Sleep(2000);
                 
                 laSetupError.Content = "Application Updated";
-                if (suRet == 0)
+                if (downloadedCount == 0)
                 {
                     laSetupError.Content = "(Your Application is already up to date)";
                 }
 
                 AppShortcutsCreateAll();
 
-            } catch (Exception ex2)
+            } catch (Exception ex)
             {
                 Cursor = cursor;
-                laSetupError.Content = ex2.Message;
-                Logger.Log('e', ex2.Message);
+                laSetupError.Content = ex.Message;
+                Logger.Log('e', ex.Message);
                 return false;
             }
 
@@ -564,9 +564,9 @@ namespace ValtaFen
             {
                 process.Start();
             }
-            catch (System.Exception x)
+            catch (System.Exception ex)
             {
-                MessageBox.Show("EXCEPTION When Starting .\\MicrosoftEdgeWebview2Setup.exe " + x.Message);
+                MessageBox.Show("EXCEPTION When Starting .\\MicrosoftEdgeWebview2Setup.exe " + ex.Message);
             }
         }
     }
