@@ -62,7 +62,7 @@ namespace ValtaFen
         /// AppBar URL relative to appbarHostBaseAddress
         /// appbar/appbarv3.cshtml?KEY={SsoKey}&UID={UserID}&PID={PatientID}&NHI={PatientNHI}&CNM={ComputerName}&ABV={Version}
         /// </summary>
-        public const string DEFAULT_APPBAB_URL = "appbar/appbarv3.cshtml?KEY={SsoKey}&UID={UserID}&PID={PatientID}&NHI={PatientNHI}&CNM={ComputerName}&ABV={Version}";
+        public const string DEFAULT_APPBAR_URL = "appbar/appbarv3.cshtml?KEY={SsoKey}&UID={UserID}&PID={PatientID}&NHI={PatientNHI}&CNM={ComputerName}&ABV={Version}";
 
         /// <summary>
         /// base address of oauth2 auth service
@@ -93,25 +93,25 @@ namespace ValtaFen
         /// <summary>
         /// the "professional" folder name - used to be ZalsaTia
         /// </summary>
-        public static string PROGRA_FOLDER_NAME = "GHC";
+        public static string PROGRAM_FOLDER_NAME = "GHC";
 
         /// <summary>
         /// the folder where the MANIFEST.txt is created when files are downloaded
         /// </summary>
-        public const string PROGRA_FOLDER_NAME_ZALSATIA = "ZalsaTia";
+        public const string PROGRAM_FOLDER_NAME_ZALSATIA = "ZalsaTia";
 
         /// <summary>
-        /// url of MANIFEST.txt download url - appbarHostBaseAddress + PROGRA_FOLDER_NAME + MANIFEST_FILE_URL
+        /// url of MANIFEST.txt download url - appbarHostBaseAddress + PROGRAM_FOLDER_NAME + MANIFEST_FILE_URL
         /// </summary>
         public const string MANIFEST_FILE_URL = "MANIFEST.txt";
 
         /// <summary>
-        /// url of MANIFEST.iat download url - appbarHostBaseAddress + PROGRA_FOLDER_NAME + MANIFEST_IAT_FILENAME
+        /// url of MANIFEST.iat download url - appbarHostBaseAddress + PROGRAM_FOLDER_NAME + MANIFEST_IAT_FILENAME
         /// </summary>
         public const string MANIFEST_IAT_FILENAME = "MANIFEST.iat";
 
         /// <summary>
-        /// url of error file download url - appbarHostBaseAddress + PROGRA_FOLDER_NAME + APPBAR.
+        /// url of error file download url - appbarHostBaseAddress + PROGRAM_FOLDER_NAME + APPBAR.
         /// </summary>
         public const string APPBAR_ERROR_FILE_URL = "appbar-error.html";
 
@@ -144,7 +144,7 @@ namespace ValtaFen
             environment = "production";
             ssoKey = DEFAULT_GUID;
             appbarHostBaseAddress = DEFAULT_APPBAR_HOST_BASEADDRESS;
-            appbarUrl = DEFAULT_APPBAB_URL;
+            appbarUrl = DEFAULT_APPBAR_URL;
             oauth2BaseAddress = appbarHostBaseAddress + OAUTH2_BASEURL;
             oauth2ClientId = DEFAULT_OAUTH2_CLIENTID;
             withoutSHAppBar = false;
@@ -228,7 +228,6 @@ namespace ValtaFen
         /// </summary>
         public static void Load()
         {
-            Path.GetFileName(Directory.GetCurrentDirectory());
             XmlDocument xmlDoc = new XmlDocument();
             try
             {
@@ -375,7 +374,7 @@ namespace ValtaFen
             resp.ExpiryDT = DateTime.Now.AddMinutes(17 + AppConfig.Rand.Next(17));
             resp.Error = null;
 
-            Dictionary<string, object> dict_2 = new Dictionary<string, object>() {
+            Dictionary<string, object> tokenRequest = new Dictionary<string, object>() {
                 { "grant_type", "sso_key" },
                 { "sso_key", ssoKey },
                 { "client_id", oauth2ClientId },
@@ -385,7 +384,7 @@ namespace ValtaFen
                 BaseAddress = oauth2BaseAddress,
                 Url = "token",
                 Method = "post",
-                BodyJson = dict_2,
+                BodyJson = tokenRequest,
             });
             if (r.Error)
             {
@@ -408,8 +407,7 @@ namespace ValtaFen
             {
                 expiresIn -= 900;
             }
-            resp.ExpiryDT = DateTime.Now;
-            resp.ExpiryDT = resp.ExpiryDT.AddSeconds(expiresIn);
+            resp.ExpiryDT = DateTime.Now.AddSeconds(expiresIn);
 
             r = HttpHelper.Curl(new HttpHelper.CurlOpts()
             {

@@ -179,18 +179,18 @@ namespace ValtaFen
             if (!File.Exists(Path.Combine(tbFolder.Text, "ValtaFen.exe")))
             {
                 string programFilesFolder = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
-                tbFolder.Text = Path.Combine(programFilesFolder, AppConfig.PROGRA_FOLDER_NAME.ToUpper(), "ValtaFen");
-                string candidateFolder = Path.Combine(programFilesFolder, AppConfig.PROGRA_FOLDER_NAME_ZALSATIA.ToUpper(), "ValtaFen");
+                tbFolder.Text = Path.Combine(programFilesFolder, AppConfig.PROGRAM_FOLDER_NAME.ToUpper(), "ValtaFen");
+                string candidateFolder = Path.Combine(programFilesFolder, AppConfig.PROGRAM_FOLDER_NAME_ZALSATIA.ToUpper(), "ValtaFen");
                 if (System.IO.File.Exists(Path.Combine(candidateFolder, "ValtaFen.exe")))
                 {
                     tbFolder.Text = candidateFolder;
                 }
-                candidateFolder = Path.Combine("C:\\" + AppConfig.PROGRA_FOLDER_NAME_ZALSATIA.ToUpper(), "ValtaFen");
+                candidateFolder = Path.Combine("C:\\" + AppConfig.PROGRAM_FOLDER_NAME_ZALSATIA.ToUpper(), "ValtaFen");
                 if (System.IO.File.Exists(Path.Combine(candidateFolder, "ValtaFen.exe")))
                 {
                     tbFolder.Text = candidateFolder;
                 }
-                candidateFolder = Path.Combine("C:\\" + AppConfig.PROGRA_FOLDER_NAME.ToUpper(), "ValtaFen");
+                candidateFolder = Path.Combine("C:\\" + AppConfig.PROGRAM_FOLDER_NAME.ToUpper(), "ValtaFen");
                 if (System.IO.File.Exists(Path.Combine(candidateFolder, "ValtaFen.exe")))
                 {
                     tbFolder.Text = candidateFolder;
