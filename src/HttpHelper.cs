@@ -14,7 +14,7 @@ using System.Net.Http.Headers;
 namespace ValtaFen {
 
 	public class HttpHelper {
-		public static UTF8Encoding uft8Encoder = new UTF8Encoding(false);
+		public static UTF8Encoding utf8Encoder = new UTF8Encoding(false);
 
 		public static JavaScriptSerializer JSSerializer = new JavaScriptSerializer();
 		public static Dictionary<string, HttpClient> httpClientMap = new Dictionary<string, HttpClient>();
@@ -162,10 +162,10 @@ namespace ValtaFen {
 						req.Content = new FormUrlEncodedContent(opts.BodyForm);
 					} else if (opts.BodyJson != null) {
 						String text = JSSerializer.Serialize(opts.BodyJson);
-						byte[] byteArray = uft8Encoder.GetBytes(text);
+						byte[] byteArray = utf8Encoder.GetBytes(text);
 						req.Content = new ByteArrayContent(byteArray);
 					} else if (opts.BodyText != null) {
-						byte[] byteArray = uft8Encoder.GetBytes(opts.BodyText);
+						byte[] byteArray = utf8Encoder.GetBytes(opts.BodyText);
 						req.Content = new ByteArrayContent(byteArray);
 					} else if (opts.BodyFilePath != null) {
 						uploadBodyFilePathStream = new FileStream(opts.BodyFilePath, FileMode.Open);
@@ -221,8 +221,7 @@ namespace ValtaFen {
 				if (remoteRsp.Content != null) {
 					if (remoteRsp.Content.Headers != null) {
 						if (remoteRsp.Content.Headers.LastModified.HasValue) {
-							var lastModifiedLocal = remoteRsp.Content.Headers.LastModified.Value;
-							rsp.LastModified = lastModifiedLocal.ToLocalTime().DateTime;
+							rsp.LastModified = remoteRsp.Content.Headers.LastModified.Value.ToLocalTime().DateTime;
 						}
 					}
 					if (opts.ResponseFilePath != null && remoteRsp.IsSuccessStatusCode) {
